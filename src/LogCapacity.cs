@@ -4,7 +4,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
-using BepInEx.Unity.IL2CPP.Utils;
 using Construction.Anim;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
@@ -44,8 +43,8 @@ namespace LogCapacity
         public override void Load()
         {
             BepInEx.Logging.Logger.Sources.Add(DLog);
-            Harmony.CreateAndPatchAll(typeof(LogPatcher));
-            Harmony.CreateAndPatchAll(typeof(MaxAmountPatch));
+            new Harmony(GUID).CreateClassProcessor(typeof(LogPatcher)).Patch();
+            new Harmony(GUID).CreateClassProcessor(typeof(MaxAmountPatch)).Patch();
 
             // The type must be registered with IL2CPP before AddComponent can create it.
             ClassInjector.RegisterTypeInIl2Cpp<CustomComponent>();
