@@ -268,7 +268,7 @@ namespace LogCapacity
                 }
             }
 
-            int totalLogCount = bufferw + heldCount;
+            int totalLogCount = bufferw + controller._heldCount;
             if (totalLogCount >= 1)
             {
                 if (LogCapacity.ToggleUI.Value && LogText != null && panel != null)
