@@ -8,7 +8,7 @@ namespace BepInEx
 {
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
+        public BepInPlugin(string guid, string name, string version) => Name = name;
 
         public string Name { get; }
     }
