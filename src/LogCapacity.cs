@@ -156,7 +156,7 @@ namespace LogCapacity
 
     public class CustomComponent : MonoBehaviour
     {
-        private static int bufferw;
+        private static int bufferedCount;
         private static bool infinitewood;
         private static int helditem;
         internal static GameObject panel;
@@ -230,21 +230,21 @@ namespace LogCapacity
                 // Folds only while buffer plus hands stays below the limit. With a limit of 4: 0+2
                 // folds (buffer 1), 1+2 folds (buffer 2), 2+2 is not below 4, so the hands keep 2
                 // and the total stops at 4.
-                if (!LogCapacity.ToggleMaxLogCapacity.Value || bufferw + heldCount < LogCapacity.MaxLogCapacity.Value)
+                if (!LogCapacity.ToggleMaxLogCapacity.Value || bufferedCount + heldCount < LogCapacity.MaxLogCapacity.Value)
                 {
                     LogCapacity.DLogInfo("case2", false);
                     // Setting the count back to 1 lets the next pickup reach 2 again.
                     controller._heldCount = 1;
                     LogCapacity.SetLogVisibility(false);
-                    bufferw++;
+                    bufferedCount++;
                 }
             }
-            else if (LogCapacity.LegacyLogHack.Value && !infinitewood && bufferw > 0 && !controller.HasItem)
+            else if (LogCapacity.LegacyLogHack.Value && !infinitewood && bufferedCount > 0 && !controller.HasItem)
             {
                 infinitewood = true;
-                bufferw--;
+                bufferedCount--;
             }
-            else if (!LogCapacity.LegacyLogHack.Value && bufferw > 0 && heldCount < 1)
+            else if (!LogCapacity.LegacyLogHack.Value && bufferedCount > 0 && heldCount < 1)
             {
                 LogCapacity.DLogInfo("default", true);
                 shouldGiveLog = true;
@@ -268,7 +268,7 @@ namespace LogCapacity
                 }
             }
 
-            int totalLogCount = bufferw + controller._heldCount;
+            int totalLogCount = bufferedCount + controller._heldCount;
             if (totalLogCount >= 1)
             {
                 if (LogCapacity.ToggleUI.Value && LogText != null && panel != null)
@@ -297,7 +297,7 @@ namespace LogCapacity
             {
                 isLogsStored = true;
                 LogCapacity.DLogInfo("In heldCount = " + heldCount.ToString(), false);
-                bufferw += heldCount;
+                bufferedCount += heldCount;
                 controller._heldCount = 1;
                 LogCapacity.SetLogVisibility(false);
 
@@ -314,7 +314,7 @@ namespace LogCapacity
 
         private void GiveLog()
         {
-            bufferw--;
+            bufferedCount--;
             LocalPlayer.Inventory.TryEquip(helditem, false, false, false);
         }
 
