@@ -56,7 +56,7 @@ namespace LogCapacity
             gameObject.AddComponent<CustomComponent>();
             // Keeps the Update driver alive across scene loads.
             UnityEngine.Object.DontDestroyOnLoad(gameObject);
-            Log.LogInfo("Loaded LogCarryAmount 1.4.1 by SollaLin & QuaneVia");
+            Log.LogInfo("Loaded " + NAME + " " + VERSION + " by " + AUTHOR);
         }
 
         /// <summary>
