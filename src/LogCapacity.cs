@@ -215,10 +215,7 @@ namespace LogCapacity
 
             if (heldCount == 1)
             {
-                if (infinitewood)
-                {
-                    infinitewood = false;
-                }
+                infinitewood = false;
 
                 LogCapacity.SetLogVisibility(false);
                 // The refill, the store removal, the room check and the counter label all use this
@@ -273,11 +270,11 @@ namespace LogCapacity
             {
                 if (LogCapacity.ToggleUI.Value && LogText != null && panel != null)
                 {
-                    LogText.SetText(totalLogCount.ToString() + WoodType(helditem));
+                    LogText.SetText(totalLogCount + WoodType(helditem));
                     panel.SetActive(true);
                 }
 
-                LogCapacity.DLogInfo(totalLogCount.ToString() + WoodType(helditem), true);
+                LogCapacity.DLogInfo(totalLogCount + WoodType(helditem), true);
                 return;
             }
 
@@ -296,7 +293,7 @@ namespace LogCapacity
             if (!isLogsStored)
             {
                 isLogsStored = true;
-                LogCapacity.DLogInfo("In heldCount = " + heldCount.ToString(), false);
+                LogCapacity.DLogInfo("In heldCount = " + heldCount, false);
                 bufferedCount += heldCount;
                 controller._heldCount = 1;
                 LogCapacity.SetLogVisibility(false);
@@ -306,10 +303,7 @@ namespace LogCapacity
                 return;
             }
 
-            if (isLogsStored)
-            {
-                isLogsStored = false;
-            }
+            isLogsStored = false;
         }
 
         private void GiveLog()
